@@ -64,7 +64,7 @@ internal sealed class Release
         public string signature { get; set; }
     }
 
-    const string Root = "https://downloads.setup-host.example/windows/";
+    static readonly string Root = Environment.GetEnvironmentVariable("SQUAD_DOWNLOAD_ROOT") ?? "https://downloads.setup-host.example/windows/";
 
     public string product { get; set; }
     public string version { get; set; }
