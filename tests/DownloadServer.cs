@@ -44,10 +44,12 @@ public sealed class DownloadServer : IDisposable
     // One byte past the prefix that Program bundles, so only the download changes.
     internal void Change()
     {
-        using (FileStream file = File.OpenWrite(installer))
+        using (FileStream file = File.Open(installer, FileMode.Open))
         {
             file.Position = 2000;
-            file.WriteByte(0x58);
+            int value = file.ReadByte();
+            file.Position = 2000;
+            file.WriteByte((byte)~value);
         }
     }
 
