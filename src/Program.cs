@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -39,7 +38,7 @@ internal static class Program
     static int Main(string[] args)
     {
         AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender, ResolveEventArgs e) {
-            return new AssemblyName(e.Name).Name == "Chaos.NaCl" ? System.Reflection.Assembly.Load(Resource("Chaos.NaCl.dll")) : null;
+            return new AssemblyName(e.Name).Name == "Chaos.NaCl" ? Assembly.Load(Resource("Chaos.NaCl.dll")) : null;
         };
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         if (args.Length == 1 && args[0] == "--verify-only")
@@ -118,7 +117,7 @@ internal sealed class Release
             {
                 response.EnsureSuccessStatusCode();
                 ContentRangeHeaderValue range = response.Content.Headers.ContentRange;
-                if (response.StatusCode != System.Net.HttpStatusCode.PartialContent || range == null ||
+                if (response.StatusCode != HttpStatusCode.PartialContent || range == null ||
                     range.Unit != "bytes" || range.From != completed || range.To != bytes - 1 || range.Length != bytes)
                     throw new InvalidDataException();
                 long remaining = bytes - completed;
