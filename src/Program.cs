@@ -123,29 +123,29 @@ internal sealed class Release
                 long remaining = bytes - completed;
                 long? contentLength = response.Content.Headers.ContentLength;
                 if (contentLength.HasValue && contentLength.Value != remaining) throw new InvalidDataException();
-                using (var response_stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                using (var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 using (var cancel = CancellationTokenSource.CreateLinkedTokenSource(token))
-                using (cancel.Token.Register(response_stream.Dispose))
+                using (cancel.Token.Register(responseStream.Dispose))
                 {
                     byte[] buffer = new byte[131072];
-                    Stopwatch speed = Stopwatch.StartNew();
-                    long testingCompleted = 0;
+                    Stopwatch sinceReport = Stopwatch.StartNew();
+                    long received = 0;
                     while (true)
                     {
                         cancel.CancelAfter(TimeSpan.FromSeconds(45));
-                        int count = await response_stream.ReadAsync(buffer, 0, buffer.Length, cancel.Token).ConfigureAwait(false);
+                        int count = await responseStream.ReadAsync(buffer, 0, buffer.Length, cancel.Token).ConfigureAwait(false);
                         if (count == 0) break;
-                        testingCompleted += count;
-                        if (testingCompleted > remaining) throw new InvalidDataException();
+                        received += count;
+                        if (received > remaining) throw new InvalidDataException();
                         await hasher.WriteAsync(buffer, 0, count, cancel.Token).ConfigureAwait(false);
-                        if (progress != null && (speed.ElapsedMilliseconds >= 100 || testingCompleted == remaining))
+                        if (progress != null && (sinceReport.ElapsedMilliseconds >= 100 || received == remaining))
                         {
-                            progress.Report(testingCompleted);
-                            speed.Restart();
+                            progress.Report(received);
+                            sinceReport.Restart();
                         }
                     }
                     cancel.Token.ThrowIfCancellationRequested();
-                    if (testingCompleted != remaining) throw new InvalidDataException();
+                    if (received != remaining) throw new InvalidDataException();
                 }
             }
             hasher.FlushFinalBlock();
