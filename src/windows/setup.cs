@@ -91,7 +91,7 @@ internal sealed class SetupWindow : Form
         Controls.AddRange(new Control[] { logo, heading, detail, bar, retry, dismiss });
 
         foreach (Control drag in new Control[] { this, logo, heading, detail })
-            drag.MouseDown += new MouseEventHandler(DragWindow);
+            drag.MouseDown += DragWindow;
 
         retry.Click += async delegate { await Start(); };
         Shown += async delegate { await Start(); };
@@ -167,7 +167,7 @@ internal sealed class SetupWindow : Form
             start.UseShellExecute = false;
             using (Process process = Process.Start(start))
             {
-                await Task.Run(new Action(process.WaitForExit));
+                await Task.Run(process.WaitForExit);
                 if (process.ExitCode != 0) throw new IOException();
             }
             installed = true;
